@@ -1,0 +1,106 @@
+using System;
+using Microsoft.Win32;
+using Xunit;
+
+namespace SQLUtilNS.Tests
+{
+    /// <summary>Jobs 12, 13 and 14, and the default expiry days of job 11.</summary>
+    public class AppRegistryTests : TestRegistry
+    {
+        const string ItemPoint = @"SOFTWARE\RENRILIO\ItemPoint";
+        const string WowItemPoint = @"SOFTWARE\Wow6432Node\RENRILIO\ItemPoint";
+
+        public AppRegistryTests() : base(@"SOFTWARE\RENRILIO", @"SOFTWARE\Wow6432Node\RENRILIO", @"SOFTWARE\Legato") { }
+
+        [Fact]
+        public void ItemPointMountPointsAndParallelism()
+        {
+            Registry.SetValue(HKLM + ItemPoint, "Version", "7.1");
+            Registry.SetValue(HKLM + ItemPoint, "InstallLocationSql", @"C:\Tool");
+            Registry.SetValue(HKLM + ItemPoint, "SqlExe", "ilr.exe");
+            Registry.SetValue(HKLM + SQLRegUtil.NMMREG_SQL_NWFS_PATH_KEY, "MountPoint", @"C:\mnt");
+            Registry.SetValue(HKLM + SQLRegUtil.DDREG_SQL_NWFS_PATH_KEY, "MountPoint", @"D:\mnt");
+            SQLRegUtil.SetNMMParallelism("8");
+
+            ItemPointInfo info = SQLRegUtil.GetItemPointInfo();
+
+            Assert.Equal(new[] { "7.1", @"C:\Tool\", "ilr.exe" }, new[] { info.version, info.installPath, info.sqlExe });
+            Assert.True(SQLRegUtil.IsItemPointInstalled());
+            Assert.Equal(@"C:\mnt", SQLRegUtil.GetMountPointPath());
+            Assert.Equal(@"D:\mnt", SQLRegUtil.GetDDMountPointPath());
+            Assert.Equal(8, SQLRegUtil.GetNMMParallelism());
+        }
+
+        [Fact]
+        public void ItemPointFallsBackToTheWowKeyOnlyWithoutAVersion()
+        {
+            Assert.False(SQLRegUtil.IsItemPointInstalled());
+            Assert.Equal("", SQLRegUtil.GetItemPointInfo().installPath);
+            Assert.Equal("", SQLRegUtil.GetMountPointPath());
+
+            Registry.SetValue(HKLM + ItemPoint, "InstallLocationSql", @"C:\Ignored");
+            Registry.SetValue(HKLM + WowItemPoint, "Version", "");
+            Registry.SetValue(HKLM + WowItemPoint, "InstallLocationSql", @"C:\Wow\");
+            Assert.True(SQLRegUtil.IsItemPointInstalled());
+            Assert.Equal(@"C:\Wow\", SQLRegUtil.GetItemPointInfo().installPath);
+
+            Registry.SetValue(HKLM + ItemPoint, "Version", "1");
+            Assert.Equal(@"C:\Ignored\", SQLRegUtil.GetItemPointInfo().installPath);
+        }
+
+        [Fact]
+        public void ParallelismWrites31BackWhenMissingOrNotANumber()
+        {
+            Assert.Equal(31, SQLRegUtil.GetDDParallelism());
+            Assert.Equal("31", Registry.GetValue(HKLM + SQLRegUtil.DDREG_SQL_NWFS_PATH_KEY, "Parallelism", null));
+
+            SQLRegUtil.SetDDParallelism("many");
+            Assert.Equal(31, SQLRegUtil.GetDDParallelism());
+            Assert.Equal("31", Registry.GetValue(HKLM + SQLRegUtil.DDREG_SQL_NWFS_PATH_KEY, "Parallelism", null));
+        }
+
+        [Fact]
+        public void InstallPathsAndUISwitches()
+        {
+            Registry.SetValue(SqlUtilNMM.REGISTRY_KEY_TOPATH, "Path", @"C:\NMM");
+            Registry.SetValue(HKLM + SqlUtilNMM.REG_KEY_NMM_UI_SETTINGS, SqlUtilNMM.REG_VAL_DWORD_SSMS_BACKUP_TAB_ENABLED, 1);
+
+            Assert.Equal(@"C:\NMM", SqlUtilNMM.GetInstalledBinPath());
+            Assert.Equal(@"C:\NMM\tmp\", SqlUtilNMM.GetInstalledConfigPath());
+            Assert.True(SqlUtilNMM.IsBackupTabEnabled());
+            Assert.False(SqlUtilNMM.IsScriptButtonEnabled());
+
+            Registry.SetValue(SqlUtilNMM.REGISTRY_KEY_TOPATH, "Path", @"C:\NMM\");
+            Assert.Equal(@"C:\NMM\tmp\", SqlUtilNMM.GetInstalledConfigPath());
+        }
+
+        [Fact]
+        public void InstallPathMissing()
+        {
+            Assert.False(SqlUtilNMM.IsBackupTabEnabled());
+            var bin = Assert.Throws<ApplicationException>(() => SqlUtilNMM.GetInstalledBinPath());
+            var config = Assert.Throws<ApplicationException>(() => SqlUtilNMM.GetInstalledConfigPath());
+            Assert.Equal("Unable to determine NWFS path.", bin.Message);
+            Assert.Equal(bin.Message, config.Message);
+        }
+
+        [Fact]
+        public void DefaultExpireDays()
+        {
+            Assert.Equal(30, SqlUtilDDBMA.GetDefaultExpireDays());
+            Registry.SetValue(SqlUtilDDBMA.APP_REG_PATH, "DefaultExpireDays", "14");
+            Assert.Equal(14, SqlUtilDDBMA.GetDefaultExpireDays());
+            Registry.SetValue(SqlUtilDDBMA.APP_REG_PATH, "DefaultExpireDays", "soon");
+            Assert.Equal(30, SqlUtilDDBMA.GetDefaultExpireDays());
+        }
+
+        [Fact]
+        public void HostNamesAndQuoting()
+        {
+            Assert.NotNull(SQLUtil.DisplayLocalHostName());
+            Assert.Equal("localhost", SQLUtil.GetHostResolvedName("LocalHost"));
+            Assert.Null(SQLUtil.GetHostResolvedName(null));
+            Assert.Equal("O''Brien''s", SQLUtil.QuoteDatabaseIdentifier("O'Brien's"));
+        }
+    }
+}
