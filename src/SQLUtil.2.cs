@@ -1815,12 +1815,13 @@ namespace SQLUtilNS
                         cmObj.Parameters.AddWithValue("@aag", aagName);
                         using (SqlDataReader dataReadObj = cmObj.ExecuteReader())
                         {
-                            // Read's result is ignored. For an unknown name, GetGuid throws
-                            // InvalidOperationException, which is not a SqlException and so
-                            // propagates to the caller.
-                            dataReadObj.Read();
-                            aagGUID = dataReadObj.GetGuid(0).ToString();
-                            return true;
+                            // An unknown name gives no row, so the result is false and aagGUID
+                            // stays empty.
+                            if (dataReadObj.Read())
+                            {
+                                aagGUID = dataReadObj.GetGuid(0).ToString();
+                                return true;
+                            }
                         }
                     }
                 }

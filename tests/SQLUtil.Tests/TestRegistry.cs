@@ -15,11 +15,14 @@ namespace SQLUtilNS.Tests
     {
         public const string HKLM = @"HKEY_LOCAL_MACHINE\";
 
-        static TestRegistry()
+        public static readonly string Folder = CreateFolder();
+
+        static string CreateFolder()
         {
             string folder = Path.Combine(Path.GetTempPath(), "sqlutil-registry-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", folder);
+            return folder;
         }
 
         private readonly string[] ownedKeys;
