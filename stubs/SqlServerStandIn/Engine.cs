@@ -144,6 +144,7 @@ namespace SqlServerStandIn
             });
             On(@"EXEC(?:UTE)? ((?:\[?\w+\]?\.)*)\[?(\w+)\]?(.*)", (m, b) => Procedure(m.Groups[2].Value, new Arguments(b, m.Groups[3].Value), b));
             AddCatalog();
+            AddAgent();
         }
 
         void On(string pattern, Action<Match, Batch> handler)

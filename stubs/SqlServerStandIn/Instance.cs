@@ -21,6 +21,10 @@ namespace SqlServerStandIn
         [XmlElement("Login")] public List<Login> Logins = new List<Login>();
         [XmlElement("Database")] public List<Database> Databases = new List<Database>();
         [XmlElement("AvailabilityGroup")] public List<AvailabilityGroup> AvailabilityGroups = new List<AvailabilityGroup>();
+        [XmlIgnore] public List<Credential> Credentials = new List<Credential>();
+        [XmlIgnore] public List<Proxy> Proxies = new List<Proxy>();
+        [XmlIgnore] public List<Job> Jobs = new List<Job>();
+        [XmlIgnore] public List<JobHistory> History = new List<JobHistory>();
 
         public static Instance Load(string path)
         {
