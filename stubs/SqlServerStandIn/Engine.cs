@@ -145,6 +145,7 @@ namespace SqlServerStandIn
             On(@"EXEC(?:UTE)? ((?:\[?\w+\]?\.)*)\[?(\w+)\]?(.*)", (m, b) => Procedure(m.Groups[2].Value, new Arguments(b, m.Groups[3].Value), b));
             AddCatalog();
             AddAgent();
+            AddClr();
         }
 
         void On(string pattern, Action<Match, Batch> handler)

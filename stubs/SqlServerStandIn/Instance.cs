@@ -25,6 +25,11 @@ namespace SqlServerStandIn
         [XmlIgnore] public List<Proxy> Proxies = new List<Proxy>();
         [XmlIgnore] public List<Job> Jobs = new List<Job>();
         [XmlIgnore] public List<JobHistory> History = new List<JobHistory>();
+        [XmlIgnore] public Dictionary<string, int> Configured = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        [XmlIgnore] public Dictionary<string, int> Running = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        [XmlIgnore] public Dictionary<string, string> AsymmetricKeys = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        [XmlIgnore] public Dictionary<string, string> Assemblies = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        [XmlIgnore] public Dictionary<string, string> ClrProcedures = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         public static Instance Load(string path)
         {
@@ -72,6 +77,8 @@ namespace SqlServerStandIn
     {
         [XmlAttribute] public string Name;
         [XmlAttribute] public string Password;
+        [XmlIgnore] public string AsymmetricKey;
+        [XmlIgnore] public bool UnsafeAssembly;
     }
 
     public class Database
