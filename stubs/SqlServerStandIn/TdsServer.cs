@@ -82,8 +82,9 @@ namespace SqlServerStandIn
                         {
                             if ((status & StatusResetConnection) != 0)
                                 session.Database = "master";
+                            int start = SkipHeaders(message);
                             if (type == SqlBatch)
-                                Engine.ExecuteBatch(session, Encoding.Unicode.GetString(message, SkipHeaders(message), message.Length - SkipHeaders(message)), reply);
+                                Engine.ExecuteBatch(session, Encoding.Unicode.GetString(message, start, message.Length - start), reply);
                             else if (type == Rpc)
                                 ExecuteRpc(session, message, reply);
                         }

@@ -31,6 +31,7 @@ namespace SQLUtilNS.Tests
 
         public static TdsServer Start(Instance instance, int port)
         {
+            // Mono's registry points at the tests' folder before the stand-in writes to it.
             Assert.NotNull(TestRegistry.Folder);
             var server = new TdsServer(instance, port);
             server.Start();
