@@ -25,7 +25,6 @@ namespace SqlServerStandIn
         public string Name, Owner, StepName, Subsystem, Command, ProxyName, Log;
         public Guid Id = Guid.NewGuid(), StepUid = Guid.NewGuid();
         public int SuccessCode, Flags;
-        public bool HasStep;
         public Process Running;
     }
 
@@ -92,7 +91,7 @@ namespace SqlServerStandIn
             On(@"SELECT run_status FROM \[msdb\]\.\[dbo\]\.\[sysjobhistory\] jh WHERE jh\.job_id = (@\w+) AND jh\.step_name = (@\w+) AND jh\.instance_id > (-?\d+)", (m, b) =>
                 b.Result(Rows(new Table("run_status"), History(b, m).Where(h => h.InstanceId > int.Parse(m.Groups[3].Value)), h => new object[] { h.RunStatus })));
             On(@"SELECT sjsl\.log FROM msdb\.dbo\.sysjobs sj INNER JOIN msdb\.dbo\.sysjobsteps sjs ON sj\.job_id = sjs\.job_id INNER JOIN msdb\.dbo\.sysjobstepslogs sjsl ON sjs\.step_uid = sjsl\.step_uid where sj\.name=(@\w+)", (m, b) =>
-                b.Result(Rows(new Table("log"), Instance.Jobs.Where(j => Instance.Same(j.Name, b.Value(m.Groups[1].Value)) && j.HasStep && j.Log != null), j => new object[] { j.Log })));
+                b.Result(Rows(new Table("log"), Instance.Jobs.Where(j => Instance.Same(j.Name, b.Value(m.Groups[1].Value)) && j.Log != null), j => new object[] { j.Log })));
             On(@"select top 1 message from msdb\.dbo\.sysjobhistory where step_name=(@\w+) order by instance_id desc", (m, b) =>
                 b.Result(Rows(new Table("message"), Instance.History.Where(h => Instance.Same(h.StepName, b.Value(m.Groups[1].Value)))
                     .OrderByDescending(h => h.InstanceId).Take(1), h => new object[] { h.Message })));
@@ -149,7 +148,6 @@ namespace SqlServerStandIn
                 string proxyName = a.Text("@proxy_name");
                 if (!string.IsNullOrEmpty(proxyName) && !ExistingProxy(proxyName).Subsystems.Contains(CmdExec))
                     throw new SqlError(14531, "Proxy '{0}' does not have access to subsystem 'CmdExec'.", proxyName);
-                job.HasStep = true;
                 job.StepName = a.Text("@step_name");
                 job.Subsystem = a.Text("@subsystem");
                 job.Command = a.Text("@command");
@@ -206,7 +204,7 @@ namespace SqlServerStandIn
         {
             if (job.Running != null)
                 throw new SqlError(22022, "SQLServerAgent Error: Request to run job {0} refused because the job is already running.", job.Name);
-            if (!job.HasStep)
+            if (job.Command == null)
                 throw new SqlError(14245, "Job '{0}' has no steps.", job.Name);
             bool unix = Environment.OSVersion.Platform == PlatformID.Unix;
             var process = new Process

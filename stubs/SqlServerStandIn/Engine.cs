@@ -98,11 +98,6 @@ namespace SqlServerStandIn
             }
         }
 
-        public bool Has(string name)
-        {
-            return tokens.ContainsKey(name);
-        }
-
         /// <summary>The named argument, or else the one at that position.</summary>
         public string Text(string name, int position = -1)
         {

@@ -61,11 +61,6 @@ namespace SqlServerStandIn
             return Databases.Find(d => Same(d.Name, name));
         }
 
-        public AvailabilityGroup FindGroup(object name)
-        {
-            return AvailabilityGroups.Find(g => Same(g.Name, name));
-        }
-
         /// <summary>Names compare as the default case-insensitive collation does.</summary>
         public static bool Same(string name, object value)
         {
