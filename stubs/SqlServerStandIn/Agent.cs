@@ -38,6 +38,8 @@ namespace SqlServerStandIn
     public partial class Engine
     {
         const int CmdExec = 3;
+        // The Agent's procedures live in msdb: without a database prefix they resolve only there.
+        static readonly HashSet<string> MsdbProcedures = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "sp_add_proxy", "sp_grant_proxy_to_subsystem", "sp_delete_proxy", "sp_add_job", "sp_add_jobserver", "sp_update_job", "sp_add_jobstep", "sp_start_job", "sp_stop_job", "sp_delete_job" };
 
         Credential FindCredential(string name) { return Instance.Credentials.Find(c => Instance.Same(c.Name, name)); }
         Proxy FindProxy(string name) { return Instance.Proxies.Find(p => Instance.Same(p.Name, name)); }

@@ -137,7 +137,7 @@ namespace SqlServerStandIn
                 b.Session.Database = m.Groups[1].Value;
                 b.Reply.EnvChange(1, b.Session.Database, old);
             });
-            On(@"EXEC(?:UTE)? ((?:\[?\w+\]?\.)*)\[?(\w+)\]?(.*)", (m, b) => Procedure(m.Groups[2].Value, new Arguments(b, m.Groups[3].Value), b));
+            On(@"EXEC(?:UTE)? ((?:\[?\w+\]?\.)*)\[?(\w+)\]?(.*)", (m, b) => Procedure(m.Groups[1].Value, m.Groups[2].Value, new Arguments(b, m.Groups[3].Value), b));
             AddCatalog();
             AddAgent();
             AddClr();
@@ -148,10 +148,12 @@ namespace SqlServerStandIn
             statements.Add(new KeyValuePair<Regex, Action<Match, Batch>>(new Regex("^" + pattern + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline), handler));
         }
 
-        void Procedure(string name, Arguments arguments, Batch batch)
+        void Procedure(string prefix, string name, Arguments arguments, Batch batch)
         {
             Action<Arguments, Batch> procedure;
-            if (!procedures.TryGetValue(name, out procedure))
+            string[] parts = prefix.Split('.');
+            string database = parts.Length > 2 ? parts[0].Trim('[', ']') : batch.Session.Database;
+            if (!procedures.TryGetValue(name, out procedure) || MsdbProcedures.Contains(name) && !Instance.Same(database, "msdb"))
                 throw new SqlError(2812, "Could not find stored procedure '{0}'.", name);
             procedure(arguments, batch);
         }
@@ -176,7 +178,7 @@ namespace SqlServerStandIn
         public void ExecuteProcedure(Session session, string name, Dictionary<string, object> parameters, TokenWriter reply)
         {
             var batch = new Batch(session, null, reply, true);
-            Run(batch, () => Procedure(name, new Arguments(batch, parameters), batch));
+            Run(batch, () => Procedure("", name, new Arguments(batch, parameters), batch));
         }
 
         void Run(Batch batch, Action action)

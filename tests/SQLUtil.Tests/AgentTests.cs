@@ -80,7 +80,7 @@ namespace SQLUtilNS.Tests
             }
             AssertNothingLeft();
 
-            using (var job = new SQLAgentJob(P, U, W, @"STANDIN\runner", "pw", "stopped", "sleep 20"))
+            using (var job = new SQLAgentJob(P, U, W, standIn.Instance.AgentServiceAccount, "pw", "stopped", "sleep 20"))
             {
                 job.initializeSQLAgentJob();
                 job.runAgentJob();
