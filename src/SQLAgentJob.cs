@@ -724,9 +724,7 @@ namespace SQLUtilNS
                 {
                     sqlCommand.Connection = sqlConn;
                     sqlCommand.CommandType = System.Data.CommandType.Text;
-                    // There is no database prefix, so sp_stop_job resolves only when the
-                    // connection's current database is msdb.
-                    sqlCommand.CommandText = "EXEC sp_stop_job @job_name = @jobName; ";
+                    sqlCommand.CommandText = "EXEC msdb.dbo.sp_stop_job @job_name = @jobName; ";
                     addParameter(sqlCommand, "@jobName", jobName);
 
                     sqlCommand.ExecuteScalar();
