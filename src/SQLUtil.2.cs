@@ -1396,8 +1396,8 @@ namespace SQLUtilNS
             if (Environment.Is64BitOperatingSystem)
             {
                 //For 32-bit SQL instances installed on 64-bit machines
-                using (RegistryKey instanceWowKey = Registry.LocalMachine.OpenSubKey(
-                    SQLUtil.REG_SQL_WOW_INSTANCES_NAME_KEY))
+                using (RegistryKey instanceWowKey =
+                    RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
                 {
                     getVirtualServerNamesFromKey(instanceWowKey);
                 }
