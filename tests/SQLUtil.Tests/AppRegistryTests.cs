@@ -7,17 +7,14 @@ namespace SQLUtilNS.Tests
     /// <summary>Jobs 12, 13 and 14, and the default expiry days of job 11.</summary>
     public class AppRegistryTests : TestRegistry
     {
-        const string ItemPoint = @"SOFTWARE\RENRILIO\ItemPoint";
-        const string WowItemPoint = @"SOFTWARE\Wow6432Node\RENRILIO\ItemPoint";
-
         public AppRegistryTests() : base(@"SOFTWARE\RENRILIO", @"SOFTWARE\Wow6432Node\RENRILIO", @"SOFTWARE\Legato") { }
 
         [Fact]
-        public void ItemPointMountPointsAndParallelism()
+        public void RestoreToolInfoMountPointsAndParallelism()
         {
-            Registry.SetValue(HKLM + ItemPoint, "Version", "7.1");
-            Registry.SetValue(HKLM + ItemPoint, "InstallLocationSql", @"C:\Tool");
-            Registry.SetValue(HKLM + ItemPoint, "SqlExe", "ilr.exe");
+            Registry.SetValue(HKLM + SQLRegUtil.REG_SQL_ITEM_POINT_PATH32_KEY, "Version", "7.1");
+            Registry.SetValue(HKLM + SQLRegUtil.REG_SQL_ITEM_POINT_PATH32_KEY, "InstallLocationSql", @"C:\Tool");
+            Registry.SetValue(HKLM + SQLRegUtil.REG_SQL_ITEM_POINT_PATH32_KEY, "SqlExe", "ilr.exe");
             Registry.SetValue(HKLM + SQLRegUtil.NMMREG_SQL_NWFS_PATH_KEY, "MountPoint", @"C:\mnt");
             Registry.SetValue(HKLM + SQLRegUtil.DDREG_SQL_NWFS_PATH_KEY, "MountPoint", @"D:\mnt");
             SQLRegUtil.SetNMMParallelism("8");
@@ -32,19 +29,19 @@ namespace SQLUtilNS.Tests
         }
 
         [Fact]
-        public void ItemPointFallsBackToTheWowKeyOnlyWithoutAVersion()
+        public void RestoreToolInfoFallsBackToTheWowKeyOnlyWithoutAVersion()
         {
             Assert.False(SQLRegUtil.IsItemPointInstalled());
             Assert.Equal("", SQLRegUtil.GetItemPointInfo().installPath);
             Assert.Equal("", SQLRegUtil.GetMountPointPath());
 
-            Registry.SetValue(HKLM + ItemPoint, "InstallLocationSql", @"C:\Ignored");
-            Registry.SetValue(HKLM + WowItemPoint, "Version", "");
-            Registry.SetValue(HKLM + WowItemPoint, "InstallLocationSql", @"C:\Wow\");
+            Registry.SetValue(HKLM + SQLRegUtil.REG_SQL_ITEM_POINT_PATH32_KEY, "InstallLocationSql", @"C:\Ignored");
+            Registry.SetValue(HKLM + SQLRegUtil.REG_SQL_ITEM_POINT_PATH64_KEY, "Version", "");
+            Registry.SetValue(HKLM + SQLRegUtil.REG_SQL_ITEM_POINT_PATH64_KEY, "InstallLocationSql", @"C:\Wow\");
             Assert.True(SQLRegUtil.IsItemPointInstalled());
             Assert.Equal(@"C:\Wow\", SQLRegUtil.GetItemPointInfo().installPath);
 
-            Registry.SetValue(HKLM + ItemPoint, "Version", "1");
+            Registry.SetValue(HKLM + SQLRegUtil.REG_SQL_ITEM_POINT_PATH32_KEY, "Version", "1");
             Assert.Equal(@"C:\Ignored\", SQLRegUtil.GetItemPointInfo().installPath);
         }
 
@@ -62,16 +59,16 @@ namespace SQLUtilNS.Tests
         [Fact]
         public void InstallPathsAndUISwitches()
         {
-            Registry.SetValue(SqlUtilNMM.REGISTRY_KEY_TOPATH, "Path", @"C:\NMM");
+            Registry.SetValue(SqlUtilNMM.REGISTRY_KEY_TOPATH, "Path", @"C:\App");
             Registry.SetValue(HKLM + SqlUtilNMM.REG_KEY_NMM_UI_SETTINGS, SqlUtilNMM.REG_VAL_DWORD_SSMS_BACKUP_TAB_ENABLED, 1);
 
-            Assert.Equal(@"C:\NMM", SqlUtilNMM.GetInstalledBinPath());
-            Assert.Equal(@"C:\NMM\tmp\", SqlUtilNMM.GetInstalledConfigPath());
+            Assert.Equal(@"C:\App", SqlUtilNMM.GetInstalledBinPath());
+            Assert.Equal(@"C:\App\tmp\", SqlUtilNMM.GetInstalledConfigPath());
             Assert.True(SqlUtilNMM.IsBackupTabEnabled());
             Assert.False(SqlUtilNMM.IsScriptButtonEnabled());
 
-            Registry.SetValue(SqlUtilNMM.REGISTRY_KEY_TOPATH, "Path", @"C:\NMM\");
-            Assert.Equal(@"C:\NMM\tmp\", SqlUtilNMM.GetInstalledConfigPath());
+            Registry.SetValue(SqlUtilNMM.REGISTRY_KEY_TOPATH, "Path", @"C:\App\");
+            Assert.Equal(@"C:\App\tmp\", SqlUtilNMM.GetInstalledConfigPath());
         }
 
         [Fact]

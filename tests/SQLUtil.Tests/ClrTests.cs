@@ -52,7 +52,7 @@ namespace SQLUtilNS.Tests
         }
 
         [Fact]
-        public void DeploysFromTheRegistryPathWithTheProtectPointProcedures()
+        public void DeploysFromTheRegistryPathWithTheExtraProcedures()
         {
             Registry.SetValue(SqlUtilDDBMA.APP_REG_PATH, "Path", folder);
             SqlUtilDDBMA.DeployCLRRoutine(P, U, W, "", true);
