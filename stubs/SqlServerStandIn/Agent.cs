@@ -38,8 +38,6 @@ namespace SqlServerStandIn
     public partial class Engine
     {
         const int CmdExec = 3;
-        // The Agent's procedures live in msdb: without a database prefix they resolve only there.
-        static readonly HashSet<string> MsdbProcedures = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "sp_add_proxy", "sp_grant_proxy_to_subsystem", "sp_delete_proxy", "sp_add_job", "sp_add_jobserver", "sp_update_job", "sp_add_jobstep", "sp_start_job", "sp_stop_job", "sp_delete_job" };
 
         Credential FindCredential(string name) { return Instance.Credentials.Find(c => Instance.Same(c.Name, name)); }
         Proxy FindProxy(string name) { return Instance.Proxies.Find(p => Instance.Same(p.Name, name)); }
@@ -115,7 +113,7 @@ namespace SqlServerStandIn
                 Instance.Credentials.Remove(credential);
             });
 
-            procedures["sp_add_proxy"] = (a, b) =>
+            msdbProcedures["sp_add_proxy"] = (a, b) =>
             {
                 string name = a.Text("@proxy_name"), credential = a.Text("@credential_name");
                 if (FindCredential(credential) == null)
@@ -124,8 +122,8 @@ namespace SqlServerStandIn
                     throw new SqlError(14261, "The specified @proxy_name ('{0}') already exists.", name);
                 Instance.Proxies.Add(new Proxy { Name = name, CredentialName = credential });
             };
-            procedures["sp_grant_proxy_to_subsystem"] = (a, b) => ExistingProxy(a.Text("@proxy_name")).Subsystems.Add(int.Parse(a.Text("@subsystem_id")));
-            procedures["sp_delete_proxy"] = (a, b) =>
+            msdbProcedures["sp_grant_proxy_to_subsystem"] = (a, b) => ExistingProxy(a.Text("@proxy_name")).Subsystems.Add(int.Parse(a.Text("@subsystem_id")));
+            msdbProcedures["sp_delete_proxy"] = (a, b) =>
             {
                 Proxy proxy = ExistingProxy(a.Text("@proxy_name"));
                 if (Instance.Jobs.Any(j => Instance.Same(j.ProxyName, proxy.Name)))
@@ -133,7 +131,7 @@ namespace SqlServerStandIn
                 Instance.Proxies.Remove(proxy);
             };
 
-            procedures["sp_add_job"] = (a, b) =>
+            msdbProcedures["sp_add_job"] = (a, b) =>
             {
                 string name = a.Text("@job_name"), owner = a.Text("@owner_login_name");
                 if (FindJob(name) != null)
@@ -142,9 +140,9 @@ namespace SqlServerStandIn
                 Instance.Jobs.Add(job);
                 a.Output("@job_id", job.Id.ToByteArray());
             };
-            procedures["sp_add_jobserver"] = (a, b) => ExistingJob(a.Text("@job_name"));
-            procedures["sp_update_job"] = (a, b) => ExistingJob(a.Text("@job_name"));
-            procedures["sp_add_jobstep"] = (a, b) =>
+            msdbProcedures["sp_add_jobserver"] = (a, b) => ExistingJob(a.Text("@job_name"));
+            msdbProcedures["sp_update_job"] = (a, b) => ExistingJob(a.Text("@job_name"));
+            msdbProcedures["sp_add_jobstep"] = (a, b) =>
             {
                 Job job = ExistingJob(a.Text("@job_name"));
                 string proxyName = a.Text("@proxy_name");
@@ -157,8 +155,8 @@ namespace SqlServerStandIn
                 job.Flags = int.Parse(a.Text("@flags") ?? "0");
                 job.ProxyName = string.IsNullOrEmpty(proxyName) ? null : proxyName;
             };
-            procedures["sp_start_job"] = (a, b) => StartJob(ExistingJob(a.Text("@job_name", 0)));
-            procedures["sp_stop_job"] = (a, b) =>
+            msdbProcedures["sp_start_job"] = (a, b) => StartJob(ExistingJob(a.Text("@job_name", 0)));
+            msdbProcedures["sp_stop_job"] = (a, b) =>
             {
                 Job job = ExistingJob(a.Text("@job_name", 0));
                 if (job.Running == null)
@@ -168,7 +166,7 @@ namespace SqlServerStandIn
                 try { process.Kill(); } catch (InvalidOperationException) { }
                 AddHistory(job, 3, "The job was stopped prior to completion by User " + b.Session.Login + ".");
             };
-            procedures["sp_delete_job"] = (a, b) =>
+            msdbProcedures["sp_delete_job"] = (a, b) =>
             {
                 Job job = ExistingJob(a.Text("@job_name", 0));
                 if (job.Running != null)

@@ -125,6 +125,8 @@ namespace SqlServerStandIn
         public readonly Instance Instance;
         readonly List<KeyValuePair<Regex, Action<Match, Batch>>> statements = new List<KeyValuePair<Regex, Action<Match, Batch>>>();
         readonly Dictionary<string, Action<Arguments, Batch>> procedures = new Dictionary<string, Action<Arguments, Batch>>(StringComparer.OrdinalIgnoreCase);
+        // The Agent's procedures live in msdb: without a database prefix they resolve only there.
+        readonly Dictionary<string, Action<Arguments, Batch>> msdbProcedures = new Dictionary<string, Action<Arguments, Batch>>(StringComparer.OrdinalIgnoreCase);
 
         public Engine(Instance instance)
         {
@@ -153,7 +155,7 @@ namespace SqlServerStandIn
             Action<Arguments, Batch> procedure;
             string[] parts = prefix.Split('.');
             string database = parts.Length > 2 ? parts[0].Trim('[', ']') : batch.Session.Database;
-            if (!procedures.TryGetValue(name, out procedure) || MsdbProcedures.Contains(name) && !Instance.Same(database, "msdb"))
+            if (!procedures.TryGetValue(name, out procedure) && !(Instance.Same(database, "msdb") && msdbProcedures.TryGetValue(name, out procedure)))
                 throw new SqlError(2812, "Could not find stored procedure '{0}'.", name);
             procedure(arguments, batch);
         }
