@@ -1858,11 +1858,11 @@ namespace SQLUtilNS
                         using (SqlDataReader dataReadObj = cmObj.ExecuteReader())
                         {
                             dataReadObj.Read();
-                            // cluster_type is read as a byte. The comparison only looks for 1; any
+                            // cluster_type is read as a byte. Only 2 (NONE) is cluster less; any
                             // other value, a missing row or an exception returns false, because
                             // every exception is caught here.
                             byte aagClusterType = dataReadObj.GetByte(0);
-                            if (aagClusterType == 1) // 1 None
+                            if (aagClusterType == 2) // 2 None
                                 return true; // cluster less types
                         }
                     }

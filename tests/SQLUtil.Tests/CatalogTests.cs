@@ -121,6 +121,8 @@ namespace SQLUtilNS.Tests
             try
             {
                 group.ClusterType = 1;
+                Assert.False(SQLUtil.IsClusterLessAvailabilityGroup("AG1", P));
+                group.ClusterType = 2;
                 group.Replicas[0].SeedingMode = "MANUAL";
                 group.BackupPreference = "unknown";
                 Assert.True(SQLUtil.IsClusterLessAvailabilityGroup("AG1", P));
