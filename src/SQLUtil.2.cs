@@ -1779,8 +1779,11 @@ namespace SQLUtilNS
 
             if (username != string.Empty && password != string.Empty)
             {
-                connstr = connstr + "User Id=" + username + ";";
-                connstr = connstr + "Password=" + password + ";";
+                // AppendKeyValuePair quotes a value that holds a delimiter such as ';' or '='.
+                StringBuilder loginStr = new StringBuilder(connstr);
+                System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(loginStr, "User Id", username);
+                System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(loginStr, "Password", password);
+                connstr = loginStr.Append(";").ToString();
             }
             else
             {

@@ -89,6 +89,8 @@ namespace SQLUtilNS.Tests
 
             Assert.Equal(@"Server=srv\REGSTAND,1500;Initial Catalog=master;User Id=sa;Password=pw;",
                 SQLUtil.GenerateConnString(@"srv\REGSTAND", "sa", "pw"));
+            Assert.Equal(@"Server=srv\REGSTAND,1500;Initial Catalog=master;User Id=sa;Password=""pw;1"";",
+                SQLUtil.GenerateConnString(@"srv\REGSTAND", "sa", "pw;1"));
             Assert.Equal(@"Server=srv\REGSTAND,1500;Initial Catalog=master;Integrated Security=SSPI;",
                 SQLUtil.GenerateConnString(@"srv\REGSTAND", "sa", ""));
         }
