@@ -1962,15 +1962,16 @@ namespace SQLUtilNS
                     using (SqlCommand cmObj = new SqlCommand(queryStr, connObj))
                     {
                         cmObj.Parameters.AddWithValue("@aag", aagName);
-                        // ExecuteScalar returns only the first grouped row. A group with both
-                        // MANUAL and AUTOMATIC modes is counted as automatic only when AUTOMATIC
-                        // happens to come first.
-                        object value = cmObj.ExecuteScalar();
-                        if (value != null)
+                        using (SqlDataReader dataReadObj = cmObj.ExecuteReader())
                         {
-                            backupPrefDesc = value.ToString();
-                            if (backupPrefDesc.Length > 0 && backupPrefDesc == @"AUTOMATIC") // if there is a mix of modes like MANUAL and AUTOMATIC given as input, that counts as manual seeding mode
-                                return true;
+                            // One grouped row per seeding mode, so a second row means a mix of modes.
+                            object value = dataReadObj.Read() ? dataReadObj.GetValue(0) : null;
+                            if (value != null && !dataReadObj.Read())
+                            {
+                                backupPrefDesc = value.ToString();
+                                if (backupPrefDesc.Length > 0 && backupPrefDesc == @"AUTOMATIC") // if there is a mix of modes like MANUAL and AUTOMATIC given as input, that counts as manual seeding mode
+                                    return true;
+                            }
                         }
                     }
                 }
