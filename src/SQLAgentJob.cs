@@ -750,7 +750,7 @@ namespace SQLUtilNS
             string[] serverArray = instanceName.Split(delimitedString.ToCharArray());
 
             bool status = true;
-            ServiceController sc;
+            ServiceController sc = null;
 
             try
             {
@@ -789,6 +789,13 @@ namespace SQLUtilNS
                 Trace.TraceError("Can not start SQL agent service: {0}", ex.ToString());
                 status = false;
                 err = string.Format("Can not start SQL Agent Service: {0}. Please start SQL agent service on remote instance and then perform redirect restore operation", ex.Message);
+            }
+            finally
+            {
+                if (sc != null)
+                {
+                    sc.Close();
+                }
             }
 
             return status;

@@ -1173,10 +1173,12 @@ namespace SQLUtilNS
             try
             {
                 // Check if service running
-                ServiceController sqlServiceController = new ServiceController(serviceName);
-                if (sqlServiceController.Status == ServiceControllerStatus.Running)
+                using (ServiceController sqlServiceController = new ServiceController(serviceName))
                 {
-                    isRunning = true;
+                    if (sqlServiceController.Status == ServiceControllerStatus.Running)
+                    {
+                        isRunning = true;
+                    }
                 }
             }
             catch

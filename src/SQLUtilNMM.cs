@@ -62,6 +62,7 @@ namespace SQLUtilNS
             if (key != null)
             {
                 int enable = Convert.ToInt32(key.GetValue(REG_VAL_DWORD_SSMS_BACKUP_TAB_ENABLED));
+                key.Close();
                 if (enable > 0)
                 {
                     status = true;
@@ -80,6 +81,7 @@ namespace SQLUtilNS
             if (key != null)
             {
                 int enable = Convert.ToInt32(key.GetValue(REG_VAL_DWORD_SSMS_SCRIPT_BUTTON_ENABLED));
+                key.Close();
                 if (enable > 0)
                 {
                     status = true;
