@@ -149,7 +149,7 @@ namespace SQLUtilNS
                 {
                     sqlCommand.Connection = sqlConn;
                     sqlCommand.CommandType = System.Data.CommandType.Text;
-                    sqlCommand.CommandText = String.Format("Select ServerProperty('IsClustered')");
+                    sqlCommand.CommandText = "Select ServerProperty('IsClustered')";
 
                     isClustered = Convert.ToBoolean(sqlCommand.ExecuteScalar());
                 }
@@ -745,7 +745,6 @@ namespace SQLUtilNS
         /// </summary>
         public bool startSQLAgentService(string svcName, ref string err)
         {
-            string agentSvcName = svcName;
             string delimitedString = @"\";
             string[] serverArray = instanceName.Split(delimitedString.ToCharArray());
 
@@ -758,7 +757,7 @@ namespace SQLUtilNS
                 // empty instanceName gives an empty machine name.
                 if (serverArray.Length > 0)
                 {
-                    sc = new ServiceController(agentSvcName, serverArray[0]);
+                    sc = new ServiceController(svcName, serverArray[0]);
                     sc.Start();
 
                     Int32 timeOutSec = 120;
@@ -771,7 +770,7 @@ namespace SQLUtilNS
 
                     if (sc.Status != ServiceControllerStatus.Running && timeOutSec == 0)
                     {
-                        err = string.Format("Not able to start SQL Agent Service on remote instance even after waiting for 120 seconds.");
+                        err = "Not able to start SQL Agent Service on remote instance even after waiting for 120 seconds.";
                         Trace.TraceError(err);
                         status = false;
                     }
@@ -779,7 +778,7 @@ namespace SQLUtilNS
                 }
                 else
                 {
-                    err = string.Format("Not able to detect server name whie starting SQL Agent Service on remote instances.");
+                    err = "Not able to detect server name whie starting SQL Agent Service on remote instances.";
                     Trace.TraceError(err);
                     status = false;
                 }
@@ -807,8 +806,7 @@ namespace SQLUtilNS
         private string getUniqueString()
         {
             DateTime now = DateTime.Now;
-            string retVal = String.Format("{0:0000}{1:00}{2:00}{3:00}{4:00}{5:00}", now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second);
-            return retVal;
+            return String.Format("{0:0000}{1:00}{2:00}{3:00}{4:00}{5:00}", now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second);
         }
     }
 }

@@ -103,11 +103,9 @@ namespace SQLUtilNS
 
             itemPointInfo.installPath = ifPath;
             
-            string itemPointSqlExe = itemPointSqlExeObj != null ? itemPointSqlExeObj.ToString() : string.Empty;
-            itemPointInfo.sqlExe = itemPointSqlExe;
+            itemPointInfo.sqlExe = itemPointSqlExeObj != null ? itemPointSqlExeObj.ToString() : string.Empty;
             
-            string itemPointVersion = itemPointVersionObj != null ? itemPointVersionObj.ToString() : string.Empty;
-            itemPointInfo.version = itemPointVersion; 
+            itemPointInfo.version = itemPointVersionObj != null ? itemPointVersionObj.ToString() : string.Empty;
         }
 
         private static void GetItemPointInstallPath64(ItemPointInfo itemPointInfo)
@@ -146,11 +144,9 @@ namespace SQLUtilNS
 
             itemPointInfo.installPath = ifPath;
             
-            string itemPointSqlExe = itemPointSqlExeObj != null ? itemPointSqlExeObj.ToString() : string.Empty;
-            itemPointInfo.sqlExe = itemPointSqlExe;
+            itemPointInfo.sqlExe = itemPointSqlExeObj != null ? itemPointSqlExeObj.ToString() : string.Empty;
             
-            string itemPointVersion = itemPointVersionObj != null ? itemPointVersionObj.ToString() : string.Empty;
-            itemPointInfo.version = itemPointVersion; 
+            itemPointInfo.version = itemPointVersionObj != null ? itemPointVersionObj.ToString() : string.Empty;
         }
 
         /// <summary>

@@ -860,9 +860,7 @@ namespace SQLUtilNS
                     {
                         if (dbReader.Read())
                         {
-                            String recModel = (String)dbReader.GetString(0);
-
-                            return recModel;
+                            return dbReader.GetString(0);
                         }
                     }
                 }
@@ -900,12 +898,12 @@ namespace SQLUtilNS
                 {
                     sqlCommand.Connection = sqlConn;
                     sqlCommand.CommandType = CommandType.Text;
-                    sqlCommand.CommandText = string.Format("Select SERVERPROPERTY('productversion')");
+                    sqlCommand.CommandText = "Select SERVERPROPERTY('productversion')";
                     using (SqlDataReader dbReader = sqlCommand.ExecuteReader())
                     {
                         if (dbReader.Read())
                         {
-                            productVersion = (String)dbReader.GetString(0);
+                            productVersion = dbReader.GetString(0);
                         }
                     }
                 }
@@ -982,13 +980,13 @@ namespace SQLUtilNS
                     sqlCommand.CommandType = CommandType.Text;
                     // Both properties return NULL on builds that lack them, and GetString then
                     // throws SqlNullValueException, which is not caught.
-                    sqlCommand.CommandText = string.Format("Select SERVERPROPERTY('InstanceDefaultDataPath'), SERVERPROPERTY('InstanceDefaultLogPath')");
+                    sqlCommand.CommandText = "Select SERVERPROPERTY('InstanceDefaultDataPath'), SERVERPROPERTY('InstanceDefaultLogPath')";
                     using (SqlDataReader dbReader = sqlCommand.ExecuteReader())
                     {
                         if (dbReader.Read())
                         {
-                            sqlDefPath.data = (String)dbReader.GetString(0);
-                            sqlDefPath.log = (String)dbReader.GetString(1);
+                            sqlDefPath.data = dbReader.GetString(0);
+                            sqlDefPath.log = dbReader.GetString(1);
                         }
                     }
                 }
@@ -1131,7 +1129,7 @@ namespace SQLUtilNS
                         // string.
                         while (dbReader.Read())
                         {
-                            ActiveNode = (String)dbReader.GetString(0);
+                            ActiveNode = dbReader.GetString(0);
                         }
                     }
                 }
@@ -1214,7 +1212,7 @@ namespace SQLUtilNS
                 }
                 else
                 {
-                    return (string)instancePath;
+                    return instancePath;
                 }
             }
             else
@@ -1750,7 +1748,7 @@ namespace SQLUtilNS
                 }
                 catch
                 {
-                    Trace.WriteLine(string.Format("Could not find any instances under the registry key"));
+                    Trace.WriteLine("Could not find any instances under the registry key");
                 }
                 finally
                 {
@@ -1764,7 +1762,7 @@ namespace SQLUtilNS
             }
             catch
             {
-                Trace.WriteLine(string.Format("Could not find any instances under the registry key"));
+                Trace.WriteLine("Could not find any instances under the registry key");
             }
             finally
             {

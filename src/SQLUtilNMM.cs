@@ -35,11 +35,10 @@ namespace SQLUtilNS
             // Joins the install path and tmp folder with exactly one backslash: "C:\NMM\" gives
             // "C:\NMM\tmp\", and "C:\NMM" gives "C:\NMM\tmp\".
             string nmmPath = obj as string;
-            string tmpFolder = TMP_FOLDER;
             string folderName = String.Empty;
-            if (tmpFolder.StartsWith(@"\"))
+            if (TMP_FOLDER.StartsWith(@"\"))
             {
-                folderName = tmpFolder.Remove(0, 1);
+                folderName = TMP_FOLDER.Remove(0, 1);
             }
             if (nmmPath.LastIndexOf(@"\") == nmmPath.Length - 1)
             {
@@ -47,7 +46,7 @@ namespace SQLUtilNS
             }
             else
             {
-                nmmPath += tmpFolder;
+                nmmPath += TMP_FOLDER;
             }
             return nmmPath;
         }
