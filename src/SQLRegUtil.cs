@@ -67,12 +67,12 @@ namespace SQLUtilNS
 
         private static void GetItemPointInstallPath32(ItemPointInfo itemPointInfo)
         {
-            object ifPathObj = null;
+            object installPathObj = null;
             object itemPointSqlExeObj = null;
             object itemPointVersionObj = null;
             try
             {
-                ifPathObj = Microsoft.Win32.Registry.GetValue(
+                installPathObj = Microsoft.Win32.Registry.GetValue(
                     String.Format(@"HKEY_LOCAL_MACHINE\{0}", REG_SQL_ITEM_POINT_PATH32_KEY), 
                     "InstallLocationSql",
                     null);
@@ -87,21 +87,21 @@ namespace SQLUtilNS
             }
             catch
             {
-                ifPathObj = null;
+                installPathObj = null;
                 itemPointSqlExeObj = null;
                 itemPointVersionObj = null;
             }
 
-            string ifPath = ifPathObj != null ? ifPathObj.ToString() : string.Empty;
+            string installPath = installPathObj != null ? installPathObj.ToString() : string.Empty;
             
             // A trailing backslash is added so callers can append file names directly, e.g.
             // C:\Tool becomes C:\Tool\. An empty path is left empty.
-            if (!string.IsNullOrEmpty(ifPath) && !ifPath.EndsWith(@"\"))
+            if (!string.IsNullOrEmpty(installPath) && !installPath.EndsWith(@"\"))
             {
-                ifPath = ifPath + @"\";
+                installPath = installPath + @"\";
             }
 
-            itemPointInfo.installPath = ifPath;
+            itemPointInfo.installPath = installPath;
             
             itemPointInfo.sqlExe = itemPointSqlExeObj != null ? itemPointSqlExeObj.ToString() : string.Empty;
             
@@ -110,12 +110,12 @@ namespace SQLUtilNS
 
         private static void GetItemPointInstallPath64(ItemPointInfo itemPointInfo)
         {
-            object ifPathObj = null;
+            object installPathObj = null;
             object itemPointSqlExeObj = null;
             object itemPointVersionObj = null;
             try
             {
-                ifPathObj = Microsoft.Win32.Registry.GetValue(
+                installPathObj = Microsoft.Win32.Registry.GetValue(
                     String.Format(@"HKEY_LOCAL_MACHINE\{0}", REG_SQL_ITEM_POINT_PATH64_KEY), 
                     "InstallLocationSql",
                     null);
@@ -130,19 +130,19 @@ namespace SQLUtilNS
             }
             catch
             {
-                ifPathObj = null;
+                installPathObj = null;
                 itemPointSqlExeObj = null;
                 itemPointVersionObj = null;
             }
 
-            string ifPath = ifPathObj != null ? ifPathObj.ToString() : string.Empty;
+            string installPath = installPathObj != null ? installPathObj.ToString() : string.Empty;
             
-            if (!string.IsNullOrEmpty(ifPath) && !ifPath.EndsWith(@"\"))
+            if (!string.IsNullOrEmpty(installPath) && !installPath.EndsWith(@"\"))
             {
-                ifPath = ifPath + @"\";
+                installPath = installPath + @"\";
             }
 
-            itemPointInfo.installPath = ifPath;
+            itemPointInfo.installPath = installPath;
             
             itemPointInfo.sqlExe = itemPointSqlExeObj != null ? itemPointSqlExeObj.ToString() : string.Empty;
             

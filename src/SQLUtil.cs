@@ -1103,7 +1103,7 @@ namespace SQLUtilNS
         /// <returns></returns>
         public static String GetInstanceActiveNode(String instanceName, String userName = "", String password = "")
         {
-            String ActiveNode = String.Empty;
+            String activeNode = String.Empty;
 
             using (SqlConnection sqlConn = new SqlConnection()) // Building SQL connection string
             {
@@ -1129,12 +1129,12 @@ namespace SQLUtilNS
                         // string.
                         while (dbReader.Read())
                         {
-                            ActiveNode = dbReader.GetString(0);
+                            activeNode = dbReader.GetString(0);
                         }
                     }
                 }
             }
-            return ActiveNode;
+            return activeNode;
         }
 
 
@@ -1614,7 +1614,7 @@ namespace SQLUtilNS
             }
             catch (SqlException ex)
             {
-                Trace.TraceWarning("Cannot determine listerateConnString of SQL AAG : " + ex.Message);
+                Trace.TraceWarning("Cannot determine database list of SQL AAG : " + ex.Message);
             }
 
             return aagDBList;
@@ -1691,7 +1691,7 @@ namespace SQLUtilNS
         /// <returns></returns>
         public static string GenerateConnString(string instanceName, string username = "", string password = "")
         {
-            RegistryKey tSqlkey = null;
+            RegistryKey tcpKey = null;
             RegistryKey sqlKey = null;
             String port = null;
             // Fallback connection string used when the registry cannot be opened or read; the
@@ -1723,14 +1723,14 @@ namespace SQLUtilNS
 
                 try
                 {
-                    tSqlkey = sqlKey.OpenSubKey(SQLUtil.REG_MSSQL_SERVER_KEY + instanceNameOnly + @"\MSSQLServer\SuperSocketNetLib\Tcp");
+                    tcpKey = sqlKey.OpenSubKey(SQLUtil.REG_MSSQL_SERVER_KEY + instanceNameOnly + @"\MSSQLServer\SuperSocketNetLib\Tcp");
 
-                    if (tSqlkey != null)
+                    if (tcpKey != null)
                     {
                         // The port is read from the 64-bit registry view only. When the TcpPort
                         // value is absent, GetValue returns null and ToString throws; the inner
                         // catch then keeps the port-less string built above.
-                        port = tSqlkey.GetValue("TcpPort").ToString();
+                        port = tcpKey.GetValue("TcpPort").ToString();
                     }
 
                     // If TCP port is empty return connction string without port number
@@ -1752,10 +1752,10 @@ namespace SQLUtilNS
                 }
                 finally
                 {
-                    if (tSqlkey != null)
+                    if (tcpKey != null)
                     {
-                        tSqlkey.Close();
-                        tSqlkey = null;
+                        tcpKey.Close();
+                        tcpKey = null;
                     }
 
                 }
@@ -1892,7 +1892,7 @@ namespace SQLUtilNS
             {
                 return false;
             }
-            string backupPrefDesc = null;
+            string groupDatabaseId = null;
 
             // Building SQL connection string
             string conStr = GenerateConnString(instanceName, "", "");
@@ -1912,8 +1912,8 @@ namespace SQLUtilNS
                         object value = cmObj.ExecuteScalar();
                         if (value != null)
                         {
-                            backupPrefDesc = value.ToString();
-                            if (backupPrefDesc.Length > 0)
+                            groupDatabaseId = value.ToString();
+                            if (groupDatabaseId.Length > 0)
                                 return true;
                         }                      
                     }
@@ -1939,7 +1939,7 @@ namespace SQLUtilNS
             {
                 return false;
             }
-            String backupPrefDesc = null;
+            String seedingMode = null;
 
             // Building SQL connection string
             String conStr = GenerateConnString(instanceName, "", "");
@@ -1968,8 +1968,8 @@ namespace SQLUtilNS
                             object value = dataReadObj.Read() ? dataReadObj.GetValue(0) : null;
                             if (value != null && !dataReadObj.Read())
                             {
-                                backupPrefDesc = value.ToString();
-                                if (backupPrefDesc.Length > 0 && backupPrefDesc == @"AUTOMATIC") // if there is a mix of modes like MANUAL and AUTOMATIC given as input, that counts as manual seeding mode
+                                seedingMode = value.ToString();
+                                if (seedingMode.Length > 0 && seedingMode == @"AUTOMATIC") // if there is a mix of modes like MANUAL and AUTOMATIC given as input, that counts as manual seeding mode
                                     return true;
                             }
                         }

@@ -44,7 +44,7 @@ namespace SQLUtilNS
                 }
 
                 // Create the clr dll
-                CreateCLRAssemably(connection, assemblyPath);
+                CreateCLRAssembly(connection, assemblyPath);
 
                 // Create stored procedure wrappers
                 CreateDDStoredProcs(connection);
@@ -74,12 +74,12 @@ namespace SQLUtilNS
                 // assembly that procedures still reference.
                 RemoveRPStoredProcs(connection);
                 RemoveDDStoredProcs(connection);
-                removeCLRAssemably(connection);
+                RemoveCLRAssembly(connection);
                 connection.Close();
             }
         }
 
-        private static void CreateCLRAssemably(System.Data.SqlClient.SqlConnection connection, string assemblyPath)
+        private static void CreateCLRAssembly(System.Data.SqlClient.SqlConnection connection, string assemblyPath)
         {
             if (String.IsNullOrEmpty(assemblyPath))
             {
@@ -115,7 +115,7 @@ namespace SQLUtilNS
         /// Every drop is guarded by an existence check so undeploy can run on a partial or absent
         /// install. The login goes before the key it was created from.
         /// </summary>
-        private static void removeCLRAssemably(System.Data.SqlClient.SqlConnection connection)
+        private static void RemoveCLRAssembly(System.Data.SqlClient.SqlConnection connection)
         {
 
             using (System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand(String.Format(@"if exists (select * from sys.syslogins
