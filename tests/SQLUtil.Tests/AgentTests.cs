@@ -5,7 +5,7 @@ using Xunit;
 
 namespace SQLUtilNS.Tests
 {
-    /// <summary>Job 9: a command run through a temporary SQL Server Agent job of the stand-in.</summary>
+    /// <summary>A command run through a temporary SQL Server Agent job of the stand-in.</summary>
     [Collection("StandIn")]
     public class AgentTests
     {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace SQLUtilNS.Tests
 {
-    /// <summary>Jobs 12, 13 and 14, and the default expiry days of job 11.</summary>
+    /// <summary>The application's registry settings, its default expiry days, host names and identifier quoting.</summary>
     public class AppRegistryTests : TestRegistry
     {
         public AppRegistryTests() : base(@"SOFTWARE\RENRILIO", @"SOFTWARE\Wow6432Node\RENRILIO", @"SOFTWARE\Legato") { }

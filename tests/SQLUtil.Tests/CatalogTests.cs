@@ -5,7 +5,7 @@ using Xunit;
 
 namespace SQLUtilNS.Tests
 {
-    /// <summary>Jobs 5 to 8 against the SQL Server stand-in, with a SQL login and integrated security.</summary>
+    /// <summary>Databases, database and instance details, and availability groups read from the SQL Server stand-in, with a SQL login and integrated security.</summary>
     [Collection("StandIn")]
     public class CatalogTests : TestRegistry
     {

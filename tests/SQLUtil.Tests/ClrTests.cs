@@ -5,7 +5,7 @@ using Xunit;
 
 namespace SQLUtilNS.Tests
 {
-    /// <summary>Job 11: the CLR backup procedures deployed to and removed from the stand-in.</summary>
+    /// <summary>The CLR backup procedures deployed to and removed from the stand-in.</summary>
     [Collection("StandIn")]
     public class ClrTests : TestRegistry
     {

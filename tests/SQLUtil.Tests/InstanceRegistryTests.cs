@@ -4,7 +4,7 @@ using Xunit;
 
 namespace SQLUtilNS.Tests
 {
-    /// <summary>Jobs 1 and 4: instances found in the registry, and the connection string.</summary>
+    /// <summary>Instances found in the registry, and the connection string.</summary>
     public class InstanceRegistryTests : TestRegistry
     {
         const string Names = @"SOFTWARE\Microsoft\Microsoft SQL Server\Instance Names\SQL";
